@@ -214,7 +214,7 @@ namespace ValvaRel.Power
                 // A fixed handle replaces the ball grip when one can be made; otherwise the plug
                 // falls back to a hand hold.
                 if (Handles.Fixed(part, origin, shape.gripAt, Vector3.forward, Vector3.up,
-                                  shape.gripRadius, shape.gripHalf, colliders, asSocket: true) != null)
+                                  shape.gripRadius, shape.gripHalf, colliders, eitherWay: true) != null)
                     shell.HideBallGrip();
                 else
                     hold = new HandHold(part, origin, shape.gripAt, colliders,

@@ -169,7 +169,7 @@ public abstract class PowerItem
         return c;
     }
 
-    protected UnityEngine.Collider Capsule(UnityEngine.Vector3 centre, float radius, float height, int direction)
+    protected UnityEngine.Collider Capsule(UnityEngine.Vector3 centre, float radius, float height, int direction = 1)
     {
         var c = PropShell.MakeCapsule(frame, centre, UnityEngine.Quaternion.identity, radius, height, direction, layer).GetComponent<UnityEngine.Collider>();
         if (c != null) colliders.Add(c);
@@ -201,7 +201,7 @@ public abstract class PowerItem
     }
 
     /// <summary>A signal port. Its up is world up, or forward when its normal lies along up.</summary>
-    protected Socket AddPort(UnityEngine.Vector3 face, UnityEngine.Vector3 normal, bool output)
+    protected Socket AddPort(UnityEngine.Vector3 face, UnityEngine.Vector3 normal, bool output = false)
     {
         // A normal within about 25 degrees of vertical would leave world up almost along the cord
         // and the roll undefined, so forward is used instead.

@@ -8,6 +8,9 @@ using ValvaRel;
 using ValvaRel.Devices;
 using ValvaRel.Motor;
 
+[assembly: MelonInfo(typeof(SyleTra.Electricity), "ValneLio Electricity", "1.0.0", "ValneLio")]
+[assembly: MelonGame]
+
 namespace SyleTra
 {
     /// <summary>
