@@ -32,12 +32,30 @@ namespace Tests
                 if (!Game.Started)
                 {
                     Game.Start(typeof(SyleTra.Electricity).Assembly, Root);
+                    // A spawn pressed at once, while the warehouse still loads.
+                    int mark = Mark;
+                    Spawn("Lamp", 0f);
+                    EarlySpawn = Since(mark);
                     Game.Run(1f);
                 }
             }
             Game.ChangeLevel();
             Game.Frame();
         }
+
+        /// <summary>What the log said for a spawn pressed as the game started.</summary>
+        public static string[] EarlySpawn { get; private set; }
+
+        /// <summary>Presses Spawn for a kind in the menu, then lets the game run.</summary>
+        public static void Spawn(string kind, float seconds = 0.5f)
+        {
+            Game.Press("ValneLio Electricity/Electricity/Spawn/" + kind);
+            Game.Run(seconds);
+        }
+
+        /// <summary>The built device of a kind, the newest.</summary>
+        public static ValvaRel.Power.PowerItem Item(string kind) =>
+            ValvaRel.Power.PowerManager.Items.LastOrDefault(i => i.kind == kind);
 
         /// <summary>How many lines the log holds now, to read what comes after.</summary>
         public static int Mark => Game.Log.Count;
