@@ -1,7 +1,10 @@
 using System;
 using System.IO;
 using System.Linq;
+using Il2CppSLZ.Marrow;
 using StandIn;
+using UnityEngine;
+using ValvaRel.Power;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -56,6 +59,75 @@ namespace Tests
         /// <summary>The built device of a kind, the newest.</summary>
         public static ValvaRel.Power.PowerItem Item(string kind) =>
             ValvaRel.Power.PowerManager.Items.LastOrDefault(i => i.kind == kind);
+
+        /// <summary>The first handle made on a body.</summary>
+        public static Transform Handle(Rigidbody body) =>
+            body.GetComponentsInChildren<Grip>().First(g => g.name == "ValneLioHandle").transform;
+
+        /// <summary>The hand goes to a place, then closes.</summary>
+        public static void Take(PlayerHand hand, Vector3 at)
+        {
+            hand.Grip(0f);
+            hand.MoveTo(at);
+            Game.Run(0.1f);
+            hand.Grip(1f);
+            Game.Run(0.1f);
+        }
+
+        public static void Drop(PlayerHand hand)
+        {
+            hand.Grip(0f);
+            hand.Trigger(0f);
+            Game.Run(0.1f);
+        }
+
+        /// <summary>A pull of the trigger, and its release.</summary>
+        public static void Click(PlayerHand hand)
+        {
+            hand.Trigger(1f);
+            Game.Run(0.05f);
+            hand.Trigger(0f);
+            Game.Run(0.05f);
+        }
+
+        /// <summary>Carries what the hand holds so that its body takes that pose.</summary>
+        public static void Carry(PlayerHand hand, Rigidbody body, Vector3 position, Quaternion rotation, float seconds = 0.3f)
+        {
+            var h = hand.Hand.transform;
+            var turn = Quaternion.Inverse(h.rotation) * body.rotation;
+            var at = Quaternion.Inverse(h.rotation) * (body.position - h.position);
+            h.rotation = rotation * Quaternion.Inverse(turn);
+            hand.MoveTo(position - h.rotation * at, seconds);
+            Game.Run(seconds + 0.05f);
+        }
+
+        /// <summary>Takes a plug by its handle, holds its pins to the socket, and pulls the trigger.</summary>
+        public static void PlugInto(PlayerHand hand, Plug plug, Socket socket)
+        {
+            Take(hand, Handle(plug.body).position);
+            var turn = Quaternion.LookRotation(-socket.Normal, socket.Up) * Quaternion.Inverse(Quaternion.Inverse(plug.body.rotation) * plug.Origin.rotation);
+            var pins = Quaternion.Inverse(plug.body.rotation) * (plug.Origin.TransformPoint(new Vector3(0f, 0f, plug.shape.pinReach)) - plug.body.position);
+            Carry(hand, plug.body, socket.Face + socket.Normal * 0.03f - turn * pins, turn);
+            Click(hand);
+            Drop(hand);
+        }
+
+        /// <summary>Pulls a generator's starter handle out by 0.45 m at the speed given, then back in.</summary>
+        public static void Pull(PlayerHand hand, Generator generator, float speed)
+        {
+            var handle = UnityEngine.Object.FindObjectsOfType<Rigidbody>()
+                .Where(b => b.GetComponentsInChildren<Transform>().Any(t => t.name == "ValneLioGeneratorHandle"))
+                .OrderBy(b => (b.position - generator.body.position).magnitude).First();
+            Take(hand, handle.position);
+            var start = hand.Palm;
+            var away = handle.position - generator.body.position;
+            away.y = 0f;
+            hand.MoveTo(start + away.normalized * 0.45f, 0.45f / speed);
+            Game.Run(0.45f / speed + 0.05f);
+            hand.MoveTo(start, 0.5f);
+            Game.Run(0.55f);
+            Drop(hand);
+        }
 
         /// <summary>How many lines the log holds now, to read what comes after.</summary>
         public static int Mark => Game.Log.Count;

@@ -199,9 +199,8 @@ namespace ValvaRel.Power
 
             // Speed is scaled by the power fed, so half power gives half of TopSpeed.
             float wanted = On && PowerItem.Allowed(port) ? Fed(0) * TopSpeed * Mathf.PI / 30f : 0f;
-            // The step is twice top speed over SpinUp per second, so a full ramp takes SpinUp / 2,
-            // 1.25 s, and not the SpinUp in its comment.
-            speed = Mathf.MoveTowards(speed, wanted, TopSpeed * Mathf.PI / 30f * dt / SpinUp * 2f);
+            // The step is top speed over SpinUp per second, so a full ramp takes SpinUp, 2.5 s.
+            speed = Mathf.MoveTowards(speed, wanted, TopSpeed * Mathf.PI / 30f * dt / SpinUp);
             // The target is on the joint's X, which is the flange's turning axis.
             spindle.targetAngularVelocity = new Vector3(speed, 0f, 0f);
 
