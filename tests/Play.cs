@@ -60,6 +60,32 @@ namespace Tests
         public static ValvaRel.Power.PowerItem Item(string kind) =>
             ValvaRel.Power.PowerManager.Items.LastOrDefault(i => i.kind == kind);
 
+        /// <summary>Spawns a kind with the head at x, so devices stand apart.</summary>
+        public static T SpawnAt<T>(string kind, float x) where T : PowerItem
+        {
+            Game.Head(new Vector3(x, 1.6f, 0f));
+            Spawn(kind);
+            Game.Head(new Vector3(0f, 1.6f, 0f));
+            return (T)Item(kind);
+        }
+
+        /// <summary>A generator spawned with the head at x, started by a hard pull and giving power.</summary>
+        public static Generator RunningGenerator(float x = -1.5f)
+        {
+            var generator = SpawnAt<Generator>("Generator", x);
+            Pull(Game.Left, generator, 4f);
+            Game.Run(0.7f);
+            return generator;
+        }
+
+        /// <summary>The light built under a body.</summary>
+        public static Light LightOf(PowerItem item) => item.body.GetComponentInChildren<Light>(true);
+
+        /// <summary>Whether the renderer of the named part under a body shows its glowing material.</summary>
+        public static bool Glowing(PowerItem item, string part) =>
+            item.body.GetComponentsInChildren<Transform>(true).First(t => t.name == part).GetComponentInChildren<Renderer>(true)
+                .sharedMaterial.IsKeywordEnabled("_EMISSION");
+
         /// <summary>The first handle made on a body.</summary>
         public static Transform Handle(Rigidbody body) =>
             body.GetComponentsInChildren<Grip>().First(g => g.name == "ValneLioHandle").transform;

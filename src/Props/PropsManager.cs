@@ -31,7 +31,8 @@ namespace ValvaRel.Props
 
             foreach (string name in candidates)
             {
-                if (!shaders.TryGetValue(name, out Shader shader))
+                // A shader gone with an old level is looked up again.
+                if (!shaders.TryGetValue(name, out Shader shader) || shader == null)
                     shader = Shader.Find(name);
                 if (shader == null)
                     continue;
