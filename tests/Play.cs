@@ -81,10 +81,9 @@ namespace Tests
         /// <summary>The light built under a body.</summary>
         public static Light LightOf(PowerItem item) => item.body.GetComponentInChildren<Light>(true);
 
-        /// <summary>Whether the renderer of the named part under a body shows its glowing material.</summary>
-        public static bool Glowing(PowerItem item, string part) =>
-            item.body.GetComponentsInChildren<Transform>(true).First(t => t.name == part).GetComponentInChildren<Renderer>(true)
-                .sharedMaterial.IsKeywordEnabled("_EMISSION");
+        /// <summary>Whether a part of the item shows a glowing material.</summary>
+        public static bool Glowing(PowerItem item) =>
+            item.body.GetComponentsInChildren<Renderer>().Any(r => r.sharedMaterial != null && r.sharedMaterial.IsKeywordEnabled("_EMISSION"));
 
         /// <summary>The first handle made on a body.</summary>
         public static Transform Handle(Rigidbody body) =>

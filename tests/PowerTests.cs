@@ -116,19 +116,112 @@ namespace Tests
             var rocker = strip.body.GetComponentsInChildren<Transform>().First(t => t.name == "ValneLioStripSwitch");
             Game.Run(0.1f);
             Assert.True(strip.On);
-            Assert.False(Play.Glowing(strip, "ValneLioStripSwitch"));
+            Assert.False(Play.Glowing(strip));
             var generator = Play.RunningGenerator();
             Play.PlugInto(Game.Right, strip.plugs[0], generator.sockets[0]);
             Assert.Equal(1f, strip.Level(0));
-            Assert.True(Play.Glowing(strip, "ValneLioStripSwitch"));
+            Assert.True(Play.Glowing(strip));
             var onTilt = rocker.localRotation;
 
             Play.Take(Game.Right, Play.Handle(strip.body).position);
             Play.Click(Game.Right);
             Assert.False(strip.On);
             Assert.Equal(0f, strip.Level(0));
-            Assert.False(Play.Glowing(strip, "ValneLioStripSwitch"));
+            Assert.False(Play.Glowing(strip));
             Assert.True(Quaternion.Angle(onTilt, rocker.localRotation) > 13f);
+        }
+    
+        [Fact]
+        public void Dimmer_TapSwitches_HoldTurnsTheKnob_OutputIsFeedTimesSetting()
+        {
+            Play.NewLevel();
+            var dimmer = Play.SpawnAt<Dimmer>("Dimmer", 0f);
+            var lamp = Play.SpawnAt<Lamp>("Lamp", 1f);
+            var generator = Play.RunningGenerator();
+            Play.PlugInto(Game.Right, dimmer.plugs[0], generator.sockets[0]);
+            Play.PlugInto(Game.Right, lamp.plugs[0], dimmer.sockets[0]);
+            Assert.Equal(1f, lamp.Fed());
+            Assert.True(Play.Glowing(dimmer));
+
+            Play.Take(Game.Right, Play.Handle(dimmer.body).position);
+            Play.Click(Game.Right);
+            Assert.Equal(0f, lamp.Fed());
+            Assert.False(Play.Glowing(dimmer));
+            Play.Click(Game.Right);
+            Assert.Equal(1f, lamp.Fed());
+
+            // A hold turns the knob down from its top end, the next hold back up.
+            Game.Right.Trigger(1f);
+            Game.Run(1.2f);
+            Game.Right.Trigger(0f);
+            Game.Run(0.1f);
+            Assert.InRange(dimmer.Setting, 0.5f, 0.7f);
+            Assert.Equal(dimmer.Setting, lamp.Fed(), 3);
+            Game.Run(0.5f);
+            Assert.Equal(Lamp.Brightness * dimmer.Setting * dimmer.Setting, Play.LightOf(lamp).intensity, 2);
+            var turned = dimmer.Setting;
+            Game.Right.Trigger(1f);
+            Game.Run(0.5f);
+            Game.Right.Trigger(0f);
+            Game.Run(0.1f);
+            Assert.True(dimmer.Setting > turned);
+
+            // Turned down under 0.03 it passes nothing.
+            Game.Right.Trigger(1f);
+            while (dimmer.Setting >= 0.03f) Game.Frame();
+            Game.Right.Trigger(0f);
+            Game.Run(0.1f);
+            Assert.True(dimmer.Setting > 0f);
+            Assert.Equal(0f, lamp.Fed());
+        }
+
+        [Fact]
+        public void Lamp_LightsWhileOnAndFed_TheTriggerSwitchesIt()
+        {
+            Play.NewLevel();
+            var lamp = Play.SpawnAt<Lamp>("Lamp", 0.5f);
+            Game.Run(0.3f);
+            Assert.False(Play.LightOf(lamp).enabled);
+            var generator = Play.RunningGenerator();
+            Play.PlugInto(Game.Right, lamp.plugs[0], generator.sockets[0]);
+            Game.Run(0.3f);
+            Assert.True(Play.LightOf(lamp).enabled);
+            Assert.Equal(Lamp.Range, Play.LightOf(lamp).range);
+
+            Play.Take(Game.Right, Play.Handle(lamp.body).position);
+            Play.Click(Game.Right);
+            Game.Run(0.3f);
+            Assert.False(lamp.On);
+            Assert.False(Play.LightOf(lamp).enabled);
+            Play.Click(Game.Right);
+            Game.Run(0.3f);
+            Assert.True(Play.LightOf(lamp).enabled);
+        }
+
+        [Fact]
+        public void Bulb_GoesIntoASocketWithTheTrigger_BSwitchesIt()
+        {
+            Play.NewLevel();
+            var bulb = Play.SpawnAt<Bulb>("Bulb", 0.5f);
+            var generator = Play.RunningGenerator();
+            Play.PlugInto(Game.Right, bulb.plugs[0], generator.sockets[1]);
+            Assert.Same(generator.sockets[1], bulb.plugs[0].socket);
+            Game.Run(0.3f);
+            Assert.True(Play.LightOf(bulb).enabled);
+
+            Play.Take(Game.Right, Play.Handle(bulb.body).position);
+            Game.Right.PressB();
+            Game.Run(0.3f);
+            Assert.False(bulb.On);
+            Assert.False(Play.LightOf(bulb).enabled);
+            Game.Right.PressB();
+            Game.Run(0.3f);
+            Assert.True(Play.LightOf(bulb).enabled);
+
+            Play.Click(Game.Right);
+            Game.Run(0.3f);
+            Assert.Null(bulb.plugs[0].socket);
+            Assert.False(Play.LightOf(bulb).enabled);
         }
     }
 }
