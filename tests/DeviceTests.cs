@@ -166,5 +166,89 @@ namespace Tests
             Assert.False(sensor.SignalOut);
             Assert.False(Play.Glowing(sensor));
         }
+    
+        static ConfigurableJoint HeldBy(Rigidbody thing, PowerItem magnet) =>
+            thing.GetComponents<ConfigurableJoint>().SingleOrDefault(j => j.connectedBody == magnet.body);
+
+        [Fact]
+        public void Electromagnet_PullsMetalInRange_HoldsItAtTheFace_AndLetsGoWithoutPower()
+        {
+            Play.NewLevel();
+            var magnet = Play.SpawnAt<Electromagnet>("Electromagnet", 0f);
+            var generator = Play.RunningGenerator(-2f);
+            Play.PlugInto(Game.Right, magnet.plugs[0], generator.sockets[0]);
+            var face = magnet.frame.TransformPoint(new Vector3(0f, -0.103f, 0f));
+            var bar = Object.FindObjectsOfType<Rigidbody>().Single(b => b.name == "Steel Bar");
+            var ball = Ball(face + Vector3.down * 0.6f + Vector3.right * 0.3f);
+            bar.position = face + Vector3.down * 0.6f;
+            Game.Run(0.2f);
+            Assert.True(bar.velocity.y > 0.1f);
+            Assert.Equal(Vector3.zero, ball.velocity);
+
+            bar.position = face + Vector3.down * 0.02f;
+            Game.Run(0.1f);
+            Assert.NotNull(HeldBy(bar, magnet));
+
+            // Losing power lets go of all.
+            Play.Take(Game.Right, Play.Handle(generator.body).position);
+            Play.Click(Game.Right);
+            Play.Drop(Game.Right);
+            Game.Run(0.1f);
+            Assert.True(HeldBy(bar, magnet) == null);
+        }
+
+        [Fact]
+        public void Electromagnet_PullsAnyBodyOnlyWhileMetalOnlyIsOff_AndItsTriggerLetsGo()
+        {
+            Play.NewLevel();
+            var magnet = Play.SpawnAt<Electromagnet>("Electromagnet", 0f);
+            var generator = Play.RunningGenerator(-2f);
+            Play.PlugInto(Game.Right, magnet.plugs[0], generator.sockets[0]);
+            var face = magnet.frame.TransformPoint(new Vector3(0f, -0.103f, 0f));
+            var ball = Ball(face + Vector3.down * 0.01f);
+            Game.Run(0.1f);
+            Assert.Null(HeldBy(ball, magnet));
+            Game.Set("ValneLio Electricity/Electricity/Settings/Magnets: pull only metal", 0f);
+            try
+            {
+                Game.Run(0.1f);
+                Assert.NotNull(HeldBy(ball, magnet));
+                Play.Take(Game.Left, Play.Handle(magnet.body).position);
+                Play.Click(Game.Left);
+                Game.Run(0.1f);
+                Assert.False(magnet.On);
+                Assert.True(HeldBy(ball, magnet) == null);
+            }
+            finally { Game.Set("ValneLio Electricity/Electricity/Settings/Magnets: pull only metal", 1f); }
+        }
+
+        [Fact]
+        public void SmallElectromagnet_IsOnWhileItsTriggerIsHeld()
+        {
+            Play.NewLevel();
+            var magnet = Play.SpawnAt<Electromagnet>("Small Electromagnet", 0.5f);
+            var generator = Play.RunningGenerator();
+            Play.PlugInto(Game.Right, magnet.plugs[0], generator.sockets[0]);
+            Play.Take(Game.Left, Play.Handle(magnet.body).position);
+            var motor = Play.SpawnAt<Motor>("Motor", 1.5f);
+            var face = magnet.frame.TransformPoint(new Vector3(0f, 0.07f, 0.1431f));
+
+            Game.Left.Trigger(0.5f);
+            Game.Run(0.1f);
+            Assert.False(magnet.On);
+            Game.Left.Trigger(0.7f);
+            Game.Run(0.1f);
+            Assert.True(magnet.On);
+            motor.body.position = face + magnet.frame.forward * 0.01f;
+            Game.Run(0.1f);
+            Assert.NotNull(HeldBy(motor.body, magnet));
+            Game.Left.Trigger(0.4f);
+            Game.Run(0.1f);
+            Assert.True(magnet.On);
+            Game.Left.Trigger(0.3f);
+            Game.Run(0.1f);
+            Assert.False(magnet.On);
+            Assert.True(HeldBy(motor.body, magnet) == null);
+        }
     }
 }
