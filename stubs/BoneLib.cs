@@ -95,13 +95,17 @@ namespace BoneLib.BoneMenu
 
         T Add<T>(T element) where T : Element { Elements.Add(element); return element; }
 
-        /// <summary>The element at a path of names joined by '/', below this page.</summary>
+        /// <summary>The element at a path of names joined by '/' below this page (a name may hold a '/' itself).</summary>
         public Element Find(string path)
         {
-            Element at = this;
-            foreach (var part in path.Split('/', StringSplitOptions.RemoveEmptyEntries))
-                at = (at as Page)?.Elements.FirstOrDefault(e => e.ElementName == part);
-            return at;
+            foreach (var element in Elements)
+            {
+                if (path == element.ElementName) return element;
+                if (element is Page page && path.StartsWith(element.ElementName + "/", StringComparison.Ordinal)
+                    && page.Find(path.Substring(element.ElementName.Length + 1)) is Element found)
+                    return found;
+            }
+            return null;
         }
     }
 }
