@@ -34,17 +34,45 @@ namespace Tests
             {
                 if (!Game.Started)
                 {
-                    Game.Start(typeof(SyleTra.Electricity).Assembly, Root);
+                    Game.Start(typeof(SyleTra.Electricity).Assembly, GameFolder());
                     // A spawn pressed at once, while the warehouse still loads.
                     int mark = Mark;
                     Spawn("Lamp", 0f);
                     EarlySpawn = Since(mark);
                     Game.Run(1f);
+                    // The gun takes up a crate of ours that has no model yet.
+                    Game.SelectCrate("Small Electromagnet");
+                    EarlyPreview = Game.Gun.previewMesh.sharedMesh;
                 }
             }
             Game.ChangeLevel();
             Game.Frame();
         }
+
+        /// <summary>
+        /// A game folder of its own for this run: the mod's art as a player may have it, one file
+        /// lost and one broken, and a preview kept by an earlier run.
+        /// </summary>
+        static string GameFolder()
+        {
+            var folder = Path.Combine(Path.GetTempPath(), "electricity-tests-" + Environment.ProcessId);
+            var art = Path.Combine(folder, "UserData", "SyleTra", "electric");
+            Directory.CreateDirectory(art);
+            foreach (var file in Directory.GetFiles(Path.Combine(Root, "UserData", "SyleTra", "electric")))
+                File.Copy(file, Path.Combine(art, Path.GetFileName(file)), true);
+            File.Delete(Path.Combine(art, "magnet_hum.wav"));
+            File.WriteAllBytes(Path.Combine(art, "generator_clock.mesh"), new byte[] { 1, 2, 3, 4 });
+            var previews = Path.Combine(folder, "UserData", "SyleTra", "previews");
+            if (Directory.Exists(previews)) Directory.Delete(previews, true);
+            Directory.CreateDirectory(previews);
+            File.Copy(Path.Combine(art, "lamp.mesh"), Path.Combine(previews, "warning_light.mesh"));
+            return folder;
+        }
+
+        public static string Previews => Path.Combine(MelonLoader.Utils.MelonEnvironment.UserDataDirectory, "SyleTra", "previews");
+
+        /// <summary>What the gun showed for a crate of ours with no model, as the game started.</summary>
+        public static Mesh EarlyPreview { get; private set; }
 
         /// <summary>What the log said for a spawn pressed as the game started.</summary>
         public static string[] EarlySpawn { get; private set; }
