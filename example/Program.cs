@@ -122,6 +122,13 @@ static class Program
                 + (shown.name == "ValneLioSocketGuide" ? $" ({shown.sharedMaterial?.GetColor("_BaseColor").a.ToString("0.00", CultureInfo.InvariantCulture)} alpha)" : ""));
         foreach (var icon in Object.FindObjectsOfType<Il2CppSLZ.Interaction.InteractableIcon>().Where(i => i.name == "ValneLioGrip" && i.targetCenter != null))
             Console.WriteLine($"grip dot at {icon.targetCenter.position}");
+        foreach (var hand in new[] { Game.Left, Game.Right })
+        {
+            var held = hand.Hand.m_CurrentAttachedGO;
+            Console.WriteLine($"hand {(hand == Game.Left ? "left" : "right")} at {hand.Palm}"
+                + (held != null ? $" holding {held.name} of {held.GetComponentInParent<Rigidbody>()?.name}" : "")
+                + (hand.Hand.ignoredRecievers.Count > 0 ? $", kept off {hand.Hand.ignoredRecievers.Count} grips of an item the other hand carries" : ""));
+        }
         if (Game.Gun != null && Game.Gun.previewMesh.sharedMesh != null)
             Console.WriteLine($"spawn gun preview {Game.Gun.previewMesh.sharedMesh.name}, placer {Game.Gun.placerPreviewMesh.sharedMesh?.name}");
     }

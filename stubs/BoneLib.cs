@@ -1,6 +1,6 @@
 // Stand-in for BoneLib, the library mod the mod uses (BoneLib, BoneLib.BoneMenu,
 // BoneLib.Notifications): the game's events, the player, spawning a crate, the menu and the
-// popups. A small working replacement: the game driver raises the events and sets the player.
+// popups. A stand-in, a small working replacement: the game driver raises the events and sets the player.
 using System;
 using System.Collections.Generic;
 using System.Linq;
