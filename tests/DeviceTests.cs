@@ -138,6 +138,42 @@ namespace Tests
         }
 
         [Fact]
+        public void WarningLight_StaysDarkOnAFifthOfPowerOrLess_AndItsTriggerSwitchesIt()
+        {
+            Play.NewLevel();
+            var beacon = Play.SpawnAt<WarningLight>("Warning Light", 0.5f);
+            var dimmer = Play.SpawnAt<Dimmer>("Dimmer", 1.5f);
+            var generator = Play.RunningGenerator();
+            Play.PlugInto(Game.Right, dimmer.plugs[0], generator.sockets[0]);
+            Play.PlugInto(Game.Right, beacon.plugs[0], dimmer.sockets[0]);
+            Game.Run(0.3f);
+            var beam = beacon.body.GetComponentsInChildren<Light>().First(l => l.type == LightType.Spot);
+            Assert.True(beam.enabled);
+
+            Play.Take(Game.Right, Play.Handle(dimmer.body).position);
+            Game.Right.Trigger(1f);
+            while (dimmer.Setting > 0.2f) Game.Frame();
+            Game.Right.Trigger(0f);
+            Play.Drop(Game.Right);
+            Game.Run(0.3f);
+            Assert.True(beacon.Fed() > 0.03f);
+            Assert.False(beam.enabled);
+
+            Play.Take(Game.Right, Play.Handle(dimmer.body).position);
+            Game.Right.Trigger(1f);
+            Game.Run(2f);
+            Game.Right.Trigger(0f);
+            Play.Drop(Game.Right);
+            Game.Run(0.3f);
+            Assert.True(beam.enabled);
+            Play.Take(Game.Right, Play.Handle(beacon.body).position);
+            Play.Click(Game.Right);
+            Game.Run(0.3f);
+            Assert.False(beacon.On);
+            Assert.False(beam.enabled);
+        }
+
+        [Fact]
         public void MotionSensor_AMovingHandInItsConeTurnsItOnForTheHoldTime_WithLedAndBeep()
         {
             Play.NewLevel();
