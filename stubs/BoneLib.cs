@@ -24,7 +24,6 @@ namespace BoneLib
         public static Transform Head { get; internal set; }
         public static Hand LeftHand { get; internal set; }
         public static Hand RightHand { get; internal set; }
-        public static RigManager RigManager { get; internal set; }
 
         public static GameObject GetObjectInHand(Hand hand) => hand != null ? hand.m_CurrentAttachedGO : null;
     }

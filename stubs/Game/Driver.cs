@@ -111,7 +111,6 @@ namespace StandIn
             }
             Time.time = (float)now;
             Time.deltaTime = (float)FrameTime;
-            Time.frameCount++;
             if (!warehouseRaised && now >= 0.5)
             {
                 warehouseRaised = true;
@@ -259,7 +258,6 @@ namespace StandIn
             var rig = new GameObject("RigManager").AddComponent<RigManager>();
             var head = new GameObject("Head").transform;
             head.SetParent(rig.transform, false);
-            Player.RigManager = rig;
             Player.Head = head;
             Head(new Vector3(0f, 1.6f, 0f));
             Player.LeftHand = MakeHand(rig, "Hand (left)", new Vector3(-0.25f, 1.1f, 0.3f));

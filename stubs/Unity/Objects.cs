@@ -66,8 +66,6 @@ namespace UnityEngine
             All<T>().Where(o => o is Component c ? c.gameObject.activeInHierarchy && (!(c is Behaviour b) || b.enabled)
                                  : o is GameObject g && g.activeInHierarchy).ToArray();
 
-        public static T FindObjectOfType<T>() where T : Object => FindObjectsOfType<T>().FirstOrDefault();
-
         public override string ToString() => name;
     }
 
@@ -91,7 +89,6 @@ namespace UnityEngine
 
         public Transform transform { get; }
         public int layer { get; set; }
-        public string tag { get; set; } = "Untagged";
         public GameObject gameObject => this;
         public bool activeSelf => active;
         public bool activeInHierarchy => active && !IsDestroyed && (transform.parent is null || transform.parent.gameObject.activeInHierarchy);
@@ -155,7 +152,6 @@ namespace UnityEngine
         public GameObject gameObject { get; internal set; }
         public Transform transform => gameObject.transform;
         public override string name { get => gameObject.name; set => gameObject.name = value; }
-        public string tag => gameObject.tag;
 
         internal virtual void Added() { }
 
@@ -178,7 +174,6 @@ namespace UnityEngine
     public class Behaviour : Component
     {
         public bool enabled { get; set; } = true;
-        public bool isActiveAndEnabled => enabled && gameObject.activeInHierarchy;
     }
 
     public class MonoBehaviour : Behaviour { }
@@ -199,7 +194,6 @@ namespace UnityEngine
         public int childCount => children.Count;
         public Transform GetChild(int index) => children[index];
 
-        public void SetParent(Transform p) => SetParent(p, true);
         public void SetParent(Transform p, bool worldPositionStays)
         {
             Vector3 at = position, scale = lossyScale;
@@ -236,8 +230,6 @@ namespace UnityEngine
 
         public Vector3 lossyScale => up_ is null ? localScale : Vector3.Scale(up_.lossyScale, localScale);
 
-        public Vector3 eulerAngles { set => rotation = Quaternion.Euler(value); }
-
         public void SetPositionAndRotation(Vector3 p, Quaternion r) { position = p; rotation = r; }
 
         public Vector3 forward => rotation * Vector3.forward;
@@ -253,6 +245,5 @@ namespace UnityEngine
         }
         public Vector3 TransformDirection(Vector3 d) => rotation * d;
         public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
-        public Vector3 TransformVector(Vector3 v) => rotation * Vector3.Scale(lossyScale, v);
     }
 }

@@ -30,7 +30,6 @@ namespace UnityEngine
         public Vector3 velocity { get; set; }
         public Vector3 angularVelocity { get; set; }
         public float mass { get; set; } = 1f;
-        public float drag { get; set; }
         public float angularDrag { get; set; } = 0.05f;
         public bool useGravity { get; set; } = true;
         public bool isKinematic { get; set; }
@@ -43,7 +42,6 @@ namespace UnityEngine
         public void ResetCenterOfMass() { }
         public void ResetInertiaTensor() { }
         public bool IsSleeping() => asleep;
-        public void Sleep() => asleep = true;
         public void WakeUp() => asleep = false;
 
         public Vector3 GetPointVelocity(Vector3 point) => velocity + Vector3.Cross(angularVelocity, point - worldCenterOfMass);

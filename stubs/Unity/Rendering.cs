@@ -49,7 +49,6 @@ namespace UnityEngine
 
         public void Clear() { points = new Vector3[0]; normalsOf = new Vector3[0]; uvOf = new Vector2[0]; corners = new int[0]; }
         public void MarkDynamic() { }
-        public void RecalculateNormals() { }
 
         public void RecalculateBounds()
         {
@@ -63,7 +62,6 @@ namespace UnityEngine
     public class MeshFilter : Component
     {
         public Mesh sharedMesh { get; set; }
-        public Mesh mesh { get => sharedMesh; set => sharedMesh = value; }
     }
 
     public class Renderer : Component
@@ -74,14 +72,12 @@ namespace UnityEngine
         public bool forceRenderingOff { get; set; }
         public Rendering.ShadowCastingMode shadowCastingMode { get; set; } = Rendering.ShadowCastingMode.On;
         public bool receiveShadows { get; set; } = true;
-        public Bounds bounds => new Bounds(transform.position, Vector3.zero);
 
         public Material sharedMaterial
         {
             get => materials_.Length > 0 ? materials_[0] : null;
             set => materials_ = new Il2CppReferenceArray<Material>(new[] { value });
         }
-        public Material material { get => sharedMaterial; set => sharedMaterial = value; }
 
         public Il2CppReferenceArray<Material> sharedMaterials
         {
@@ -137,13 +133,8 @@ namespace UnityEngine
         public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true, false) { }
         public Texture2D(int width, int height, TextureFormat format, bool mipChain, bool linear = false)
         {
-            Linear = linear;
             Resize(width, height);
         }
-
-        public bool Linear { get; }
-        /// <summary>Times Apply has been called.</summary>
-        public int Applied { get; private set; }
 
         internal void Resize(int w, int h)
         {
@@ -174,7 +165,7 @@ namespace UnityEngine
             if (colours == null || colours.Length != pixels.Length) throw new ArgumentException("SetPixels: the count of pixels does not match the texture's size");
             colours.CopyTo(pixels, 0);
         }
-        public void Apply() => Applied++;
+        public void Apply() { }
     }
 
     public class Material : Object
@@ -202,7 +193,6 @@ namespace UnityEngine
         public Shader shader { get; set; }
         public int renderQueue { get; set; }
         public MaterialGlobalIlluminationFlags globalIlluminationFlags { get; set; }
-        public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
 
         public bool HasProperty(string property) => shader != null && shader.properties.Contains(property);
         public void SetTexture(string property, Texture value) => textures[property] = value;
@@ -215,7 +205,6 @@ namespace UnityEngine
         public void DisableKeyword(string keyword) => keywords.Remove(keyword);
         public bool IsKeywordEnabled(string keyword) => keywords.Contains(keyword);
         public void SetOverrideTag(string tag, string value) => tags[tag] = value;
-        public string GetTag(string tag, bool searchFallbacks) => tags.TryGetValue(tag, out var v) ? v : "";
     }
 
     public class Light : Behaviour
