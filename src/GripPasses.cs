@@ -32,7 +32,6 @@ namespace ValvaRel
             // Another item ends the old pass first.
             if (pass.item != null) End(pass);
             pass.item = item;
-            pass.held = held.Pointer;
             if (hand.rb != null)
                 foreach (var collider in hand.rb.GetComponentsInChildren<Collider>())
                     if (collider != null && !collider.isTrigger) pass.hand.Add(collider);
