@@ -72,10 +72,10 @@ namespace ValvaRel.Power
             /// A hand going near the switch flips it once, on the way in. While the hand
             /// stays there it does nothing, so the switch is not flipped back by the hand
             /// still sitting on it.
-            bool near = holder == null && Touched(frame.TransformPoint(PressAt), 0.022f);
+            bool near = Touched(frame.TransformPoint(PressAt), 0.022f);
             // A held switch ignores touch and answers only its holder's trigger, so gripping it
-            // cannot flip it.
-            bool pressed = near && !touched || TriggerPulled(holder);
+            // cannot flip it; the touch is still remembered, so letting go does not flip it either.
+            bool pressed = holder == null && near && !touched || TriggerPulled(holder);
             // Stored after the test, so the next tick sees whether the hand was already there.
             touched = near;
             if (!pressed)
