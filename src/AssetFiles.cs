@@ -68,7 +68,7 @@ namespace ValvaRel
         }
 
         // A picture in one of the formats UnityEngine can decode itself, PNG or JPEG.
-        // Null when the file is absent. 'data' marks a picture that is not a colour
+        // Null when the file is absent or does not decode. 'data' marks a picture that is not a colour
         // picture, such as a normal map, read linear rather than as sRGB.
         public static Texture2D? ReadTexture(string path, bool data = false)
         {
@@ -81,9 +81,11 @@ namespace ValvaRel
                 : new Texture2D(2, 2);
             tex.hideFlags = HideFlags.DontUnloadUnusedAsset;
 
-            // The result of LoadImage is not checked, so undecodable bytes still return a texture.
-            ImageConversion.LoadImage(tex, System.IO.File.ReadAllBytes(path));
-            return tex;
+            // Bytes that do not decode give null, as an absent file does.
+            if (ImageConversion.LoadImage(tex, System.IO.File.ReadAllBytes(path)))
+                return tex;
+            UnityEngine.Object.Destroy(tex);
+            return null;
         }
 
         //

@@ -60,6 +60,7 @@ namespace Tests
             var log = Play.Since(0);
             Assert.Single(log, l => l.Contains("[Warning] Electricity: could not read generator_clock.mesh"));
             Assert.Single(log, l => l.Contains("[Warning] Electricity: missing UserData/SyleTra/electric/magnet_hum.wav"));
+            Assert.Single(log, l => l.Contains("[Warning] Electricity: missing UserData/SyleTra/electric/generator.png"));
             Assert.True(PowerManager.Items.Count(i => i.kind == "Generator") == 2 && PowerManager.Items.All(i => i.IsAlive));
             Assert.Null(ElectricAssets.Clip("magnet_hum"));
         }

@@ -51,7 +51,7 @@ namespace Tests
 
         /// <summary>
         /// A game folder of its own for this run: the mod's art as a player may have it, one file
-        /// lost and one broken, and a preview kept by an earlier run.
+        /// lost, one broken and one picture that does not decode, and a preview kept by an earlier run.
         /// </summary>
         static string GameFolder()
         {
@@ -62,6 +62,7 @@ namespace Tests
                 File.Copy(file, Path.Combine(art, Path.GetFileName(file)), true);
             File.Delete(Path.Combine(art, "magnet_hum.wav"));
             File.WriteAllBytes(Path.Combine(art, "generator_clock.mesh"), new byte[] { 1, 2, 3, 4 });
+            File.WriteAllText(Path.Combine(art, "generator.png"), "not a picture");
             var previews = Path.Combine(folder, "UserData", "SyleTra", "previews");
             if (Directory.Exists(previews)) Directory.Delete(previews, true);
             Directory.CreateDirectory(previews);
