@@ -92,7 +92,12 @@ namespace UnityEngine
         public GameObject gameObject => this;
         public bool activeSelf => active;
         public bool activeInHierarchy => active && !IsDestroyed && (transform.parent is null || transform.parent.gameObject.activeInHierarchy);
-        public void SetActive(bool value) => active = value;
+        public void SetActive(bool value)
+        {
+            // As in Unity, switching an object off stops the sounds on it and below it.
+            if (!value) foreach (var source in GetComponentsInChildren<AudioSource>(true)) source.Stop();
+            active = value;
+        }
 
         void Attach(Component c) { c.gameObject = this; components.Add(c); c.Added(); }
 
