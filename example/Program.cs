@@ -112,7 +112,11 @@ static class Program
                 + (held.Any() ? " held by " + string.Join(", ", held) : ""));
         }
         foreach (var cord in Object.FindObjectsOfType<MeshFilter>().Where(f => f.name == "ValneLioCord"))
-            Console.WriteLine($"cord from {cord.sharedMesh.bounds.min} to {cord.sharedMesh.bounds.max}");
+        {
+            var tint = cord.GetComponent<MeshRenderer>().sharedMaterial?.GetColor("_BaseColor");
+            var colour = ValvaRel.Power.ElectricAssets.Colours.FirstOrDefault(c => c.tint == tint).name ?? "untinted";
+            Console.WriteLine($"cord from {cord.sharedMesh.bounds.min} to {cord.sharedMesh.bounds.max}, {colour}");
+        }
         foreach (var light in Object.FindObjectsOfType<Light>().Where(l => l.intensity > 0f))
             Console.WriteLine($"light {light.name} on, intensity {light.intensity.ToString("0.00", CultureInfo.InvariantCulture)}");
         foreach (var sound in Object.FindObjectsOfType<AudioSource>().Where(s => s.isPlaying))
