@@ -103,7 +103,7 @@ namespace Tests
             Assert.False(cable.Carries);
 
             // A hand resting on its front while the holder lets go leaves it as it was.
-            Game.Right.MoveTo(wallSwitch.frame.TransformPoint(new Vector3(0f, 0f, 0.02f)));
+            Game.Right.MoveTo(front);
             Game.Run(0.1f);
             Play.Drop(Game.Left);
             Game.Run(0.2f);
