@@ -312,7 +312,7 @@ namespace ValvaRel
                     }
                     catch { }
                     // Cached by mesh pointer, including null, and shared across every item until
-                    // the process ends; ForgetLevel does not clear it.
+                    // ForgetLevel clears it, since a later mesh may take a gone one's address.
                     skins[mesh.Pointer] = skin;
                 }
                 if (skin != null) models.Add(new Model { at = filter.transform, skin = skin });
@@ -779,6 +779,7 @@ namespace ValvaRel
                 pass.solids.Clear();
             }
             surfacePose = null;
+            skins.Clear();
             failed = false;
         }
     }

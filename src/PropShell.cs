@@ -32,7 +32,7 @@ namespace ValvaRel
             if (pool == null) return;
 
             GameObject own = new GameObject("ValneLioItem");
-            own.layer = 1024;
+            own.layer = body.gameObject.layer;
             own.transform.SetPositionAndRotation(body.position, body.rotation);
             SphereCollider collider = own.AddComponent<SphereCollider>();
             collider.radius = 0.02f;

@@ -33,6 +33,14 @@ namespace Tests
                 Assert.True(plug.cable.IsAlive, kind);
             }
             Assert.Equal(Kinds.Length, PowerManager.Items.Count);
+
+            // With own bodies on, the new body takes the layer of the baseball it replaces.
+            ValvaRel.PropShell.OwnBodies = true;
+            try { Play.Spawn("Lamp"); }
+            finally { ValvaRel.PropShell.OwnBodies = false; }
+            var own = Play.Item("Lamp").body.gameObject;
+            Assert.Equal("ValneLioItem", own.name);
+            Assert.All(Resources.FindObjectsOfTypeAll<Poolee>(), p => Assert.Equal(p.gameObject.layer, own.layer));
         }
 
         [Fact]

@@ -132,7 +132,7 @@ public class Cable
     Draw(true);
   }
 
-  public bool IsAlive => startBody != null && endBody != null && visual != null;
+  public bool IsAlive => startFrame != null && endFrame != null && visual != null;
 
   public void Destroy()
   {

@@ -327,7 +327,7 @@ public class Generator : PowerItem
 
         var touchingStop = StopTouched();
         // Only the first frame of a touch stops it, so a hand resting on the button does not count
-        // as more presses. The trigger stops it every frame it is pulled.
+        // as more presses. The trigger stops it on each fresh pull.
         var stopHit = touchingStop && !stopTouched;
         stopTouched = touchingStop;
         if (stopHit || TriggerPulled(HoldingHand()))

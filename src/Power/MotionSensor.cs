@@ -118,9 +118,9 @@ namespace ValvaRel.Power
             if (haveWere)
                 for (int i = 0; i < 3; i++)
                 {
-                    // A missing head or hand reads as zero and is skipped, so it is never taken
-                    // for a jump to the origin.
-                    if (hands[i] == Vector3.zero) continue;
+                    // A missing head or hand reads as zero and is skipped, now or at the last look,
+                    // so it is never taken for a jump to or from the origin.
+                    if (hands[i] == Vector3.zero || were[i] == Vector3.zero) continue;
                     float speed = (hands[i] - were[i]).magnitude / Mathf.Max(since, 0.01f);
                     // A head or hand held still must not keep the indicator on, so only
                     // the move counts.
