@@ -345,14 +345,14 @@ namespace ValvaRel
             best = Mathf.Sqrt(best);
 
             Vector3 look;
-            float halt;
+            float distance;
             // Within 1 cm the direction to the nearest point is too short to trust, so the ray
             // aims at the bounds' centre and starts beyond the bounds' half-diagonal.
             if (best > 0.01f)
             {
                 // Toward the part's nearest point.
                 look = (nearest - from) / best;
-                halt = 0.08f;
+                distance = 0.08f;
             }
             else
             {
@@ -361,47 +361,47 @@ namespace ValvaRel
                 look = bounds.center - from;
                 if (look.sqrMagnitude < 1e-6f) return false;
                 look.Normalize();
-                halt = bounds.extents.magnitude + 0.05f;
+                distance = bounds.extents.magnitude + 0.05f;
             }
-            // The ray starts halt behind the palm so a palm already touching or inside the part
+            // The ray starts distance behind the palm so a palm already touching or inside the part
             // still sees the surface in front of it. Span reaches 0.30 past the nearest point;
-            // with the palm 0.10 away, halt 0.08 gives span 0.48.
-            var start = from - look * halt;
-            var span = halt + best + 0.30f;
+            // with the palm 0.10 away, distance 0.08 gives span 0.48.
+            var start = from - look * distance;
+            var span = distance + best + 0.30f;
             var ray = new Ray(start, look);
-            var rack = float.PositiveInfinity;
-            var rest = -look;
+            var colliderDistance = float.PositiveInfinity;
+            var colliderNormal = -look;
             foreach (var surface in surfaces)
             {
-                if (surface.reach != null && surface.reach.Raycast(ray, out var cast, span) && cast.distance < rack)
+                if (surface.reach != null && surface.reach.Raycast(ray, out var cast, span) && cast.distance < colliderDistance)
                 {
-                    rack = cast.distance;
-                    rest = cast.normal;
+                    colliderDistance = cast.distance;
+                    colliderNormal = cast.normal;
                 }
             }
 
             ReadModels();
-            var lump = float.PositiveInfinity;
-            var faced = -look;
+            var meshDistance = float.PositiveInfinity;
+            var meshNormal = -look;
             foreach (var model in models)
             {
-                if (model.at != null && Meet(model, start, look, span, out var fell, out var tilt) && fell < lump)
+                if (model.at != null && Meet(model, start, look, span, out var met, out var facing) && met < meshDistance)
                 {
-                    lump = fell;
-                    faced = tilt;
+                    meshDistance = met;
+                    meshNormal = facing;
                 }
             }
 
             // The mesh wins unless it lies well behind the collider hit.
-            if (lump < float.PositiveInfinity && (rack == float.PositiveInfinity || lump <= rack + ModelDepth))
+            if (meshDistance < float.PositiveInfinity && (colliderDistance == float.PositiveInfinity || meshDistance <= colliderDistance + ModelDepth))
             {
-                halt = lump;
-                normal = faced;
+                distance = meshDistance;
+                normal = meshNormal;
             }
-            else if (rack < float.PositiveInfinity)
+            else if (colliderDistance < float.PositiveInfinity)
             {
-                halt = rack;
-                normal = rest;
+                distance = colliderDistance;
+                normal = colliderNormal;
             }
             else return false;
 
@@ -409,7 +409,7 @@ namespace ValvaRel
             // triangles from either side.
             if (Vector3.Dot(normal, look) > 0f) normal = -normal;
             normal.Normalize();
-            point = start + look * halt;
+            point = start + look * distance;
             return true;
         }
 
@@ -437,57 +437,57 @@ namespace ValvaRel
             var far = 1f;
             for (var i = 0; i < 3; i++)
             {
-                var low1 = start[i];
-                var path1 = path[i];
+                var origin = start[i];
+                var extent = path[i];
                 // A path with no extent on this axis can only meet the box if its start already
                 // lies inside the slab on that axis.
-                if (Mathf.Abs(path1) < 1e-9f)
+                if (Mathf.Abs(extent) < 1e-9f)
                 {
-                    if (low1 < low[i] || low1 > high[i]) return false;
+                    if (origin < low[i] || origin > high[i]) return false;
                     continue;
                 }
                 // Slab test: near and far stay within 0..1 of the segment, and an empty overlap on
                 // any axis means the segment misses the box and no triangle is tested.
-                var one = (low[i] - low1) / path1;
-                var two = (high[i] - low1) / path1;
-                if (one > two) { var swap = one; one = two; two = swap; }
-                near = Mathf.Max(near, one);
-                far = Mathf.Min(far, two);
+                var enter = (low[i] - origin) / extent;
+                var exit = (high[i] - origin) / extent;
+                if (enter > exit) { var swap = enter; enter = exit; exit = swap; }
+                near = Mathf.Max(near, enter);
+                far = Mathf.Min(far, exit);
                 if (near > far) return false;
             }
 
-            var poses = model.skin.points;
+            var vertices = model.skin.points;
             var corners = model.skin.corners;
-            var length1 = float.PositiveInfinity;
+            var nearest = float.PositiveInfinity;
             var normal = Vector3.zero;
             for (var c = 0; c + 2 < corners.Length; c += 3)
             {
-                var points = poses[corners[c]];
-                var edge1 = poses[corners[c + 1]] - points;
-                var edge2 = poses[corners[c + 2]] - points;
+                var first = vertices[corners[c]];
+                var edge1 = vertices[corners[c + 1]] - first;
+                var edge2 = vertices[corners[c + 2]] - first;
                 var cross = Vector3.Cross(path, edge2);
-                var side = Vector3.Dot(edge1, cross);
+                var determinant = Vector3.Dot(edge1, cross);
                 // Rays parallel to the triangle's plane give a near-zero determinant and are
                 // skipped rather than divided by. Neither face is culled, so a ray meets the mesh
                 // from either side.
-                if (side > -1e-12f && side < 1e-12f) continue;
-                var inverse = 1f / side;
-                var prior = start - points;
-                var one = Vector3.Dot(prior, cross) * inverse;
-                if (one < 0f || one > 1f) continue;
-                var under = Vector3.Cross(prior, edge1);
-                var two = Vector3.Dot(path, under) * inverse;
-                if (two < 0f || one + two > 1f) continue;
-                var three = Vector3.Dot(edge2, under) * inverse;
-                // Three is the hit's fraction of the path, from 0 to 1; keeping only the smallest
+                if (determinant > -1e-12f && determinant < 1e-12f) continue;
+                var inverse = 1f / determinant;
+                var offset = start - first;
+                var u = Vector3.Dot(offset, cross) * inverse;
+                if (u < 0f || u > 1f) continue;
+                var offsetCross = Vector3.Cross(offset, edge1);
+                var v = Vector3.Dot(path, offsetCross) * inverse;
+                if (v < 0f || u + v > 1f) continue;
+                var fraction = Vector3.Dot(edge2, offsetCross) * inverse;
+                // Fraction is the hit's share of the path, from 0 to 1; keeping only the smallest
                 // keeps the hit nearest the start. Met is that fraction times length, so 0.25 of a
                 // 0.5 m ray gives 0.125 m.
-                if (three < 0f || three > 1f || three >= length1) continue;
-                length1 = three;
+                if (fraction < 0f || fraction > 1f || fraction >= nearest) continue;
+                nearest = fraction;
                 normal = Vector3.Cross(edge1, edge2);
             }
-            if (length1 == float.PositiveInfinity || normal.sqrMagnitude < 1e-20f) return false;
-            met = length1 * length;
+            if (nearest == float.PositiveInfinity || normal.sqrMagnitude < 1e-20f) return false;
+            met = nearest * length;
             facing = space.TransformDirection(normal.normalized).normalized;
             return true;
         }
@@ -530,11 +530,11 @@ namespace ValvaRel
                 // additional colliders.
                 if (added || live.Count > 0)
                 {
-                    var collars = new Il2CppReferenceArray<Collider>(live.Count);
-                    for (var i = 0; i < live.Count; i++) collars[i] = live[i];
+                    var colliders = new Il2CppReferenceArray<Collider>(live.Count);
+                    for (var i = 0; i < live.Count; i++) colliders[i] = live[i];
                     // Only grips with no hand attached get the new array, so a held grip keeps the
                     // colliders it was grabbed with.
-                    foreach (var surface in surfaces) if (surface.grip != null && surface.grip.attachedHands.Count == 0) surface.grip.additionalGripColliders = collars;
+                    foreach (var surface in surfaces) if (surface.grip != null && surface.grip.attachedHands.Count == 0) surface.grip.additionalGripColliders = colliders;
                 }
             }
             catch (Exception ex)
