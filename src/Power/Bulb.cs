@@ -22,9 +22,9 @@ namespace ValvaRel.Power
             // Mass is recalculated once all the colliders above have been added.
             shell.RecalculateMass();
             Material accent = ElectricAssets.PaletteMaterial(shell.template, -1);
-            GameObject shell_ = Model(frame, "bulb", accent);
+            GameObject model = Model(frame, "bulb", accent);
             // Without the model the bulb still works, shown only by the parts that load.
-            if (shell_ == null)
+            if (model == null)
                 MelonLoader.MelonLogger.Warning("Bulb model is missing (UserData/" + AssetFiles.Root + "/electric/bulb.mesh)");
             Material metal = ElectricAssets.PaletteMaterial(shell.template, -1);
             GameObject globe = Model(frame, "bulb_globe", metal);

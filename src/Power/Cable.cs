@@ -339,9 +339,9 @@ public class Cable
       // Surface-to-surface: both radii plus a hair.
       var above = thickness + other.thickness + Clear;
       // How far sideways from another cord's axis the two still touch.
-      var till = above + OverReach;
-      var lo = other.boundsLo - Vector3.one * till;
-      var hi = other.boundsHi + Vector3.one * till;
+      var within = above + OverReach;
+      var lo = other.boundsLo - Vector3.one * within;
+      var hi = other.boundsHi + Vector3.one * within;
 
       for (var i = 1; i < points.Length - 1; i++)
       {
@@ -349,7 +349,7 @@ public class Cable
         if (at.x < lo.x || at.x > hi.x || at.z < lo.z || at.z > hi.z) continue;
         // Points far under the other cord are left alone; only points near or above it may rest on
         // it.
-        if (at.y < lo.y - till || at.y > hi.y + above) continue;
+        if (at.y < lo.y - within || at.y > hi.y + above) continue;
 
         var seg = other.points;
         for (var s = 0; s < seg.Length - 1; s++)
@@ -363,7 +363,7 @@ public class Cable
           var ox = at.x - (a.x + dx * t);
           var oz = at.z - (a.z + dz * t);
           var side = ox * ox + oz * oz;
-          if (side >= till * till) continue;
+          if (side >= within * within) continue;
 
           var y = Mathf.Lerp(a.y, b.y, t);
           // A point that already lies well under this segment is not pushed up through it.
@@ -371,7 +371,7 @@ public class Cable
 
           // Falls off as (1 − d²/r²)², so the full rise is right on the axis and none at the edge
           // of reach, giving a rounded ridge instead of a step.
-          var height = 1f - side / (till * till);
+          var height = 1f - side / (within * within);
           var ys = y + above * height * height;
           if (ys > lowest[i]) lowest[i] = ys;
         }
@@ -388,10 +388,10 @@ public class Cable
     var count = points.Length;
     // Too few points for the three-point pass to leave a middle to work on.
     if (count < 5) return;
-    var reach = false;
+    var touching = false;
     // Tolerance of 0.5 mm counts a point clamped to its floor as touching.
-    for (var i = 1; i < count - 1 && !reach; i++) reach = points[i].y <= lowest[i] + 0.0005f;
-    if (!reach) return;
+    for (var i = 1; i < count - 1 && !touching; i++) touching = points[i].y <= lowest[i] + 0.0005f;
+    if (!touching) return;
     if (heights.Length != count) heights = new float[count];
     for (var pass = 0; pass < 20; pass++)
     {

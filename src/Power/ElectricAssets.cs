@@ -154,9 +154,9 @@ public static class ElectricAssets
             made.SetPixels(basePic.GetPixels());
             // the block of colour, in the corner.
             var strip = basePic.width / 8;
-            var colour_ = Colours[colour].tint;
+            var tint = Colours[colour].tint;
             for (int y = basePic.height - strip; y < basePic.height; y++)
-                for (int x = 0; x < strip; x++) made.SetPixel(x, y, colour_);
+                for (int x = 0; x < strip; x++) made.SetPixel(x, y, tint);
             made.Apply();
             tinted[colour] = made;
             return made;

@@ -76,9 +76,9 @@ public class Electromagnet : PowerItem
         {
             // a magnet held in the hand, built on its own origin under the
             // shell's parts. The face is the end the steel is on.
-            var raised = new GameObject("ValneLioMagnetOrigin");
-            raised.layer = layer;
-            frame = raised.transform;
+            var origin = new GameObject("ValneLioMagnetOrigin");
+            origin.layer = layer;
+            frame = origin.transform;
             frame.SetParent(shell.parts, false);
 
             var grip = Box(Vector3.zero, new Vector3(0.032f, 0.11f, 0.042f),
@@ -89,7 +89,7 @@ public class Electromagnet : PowerItem
             shell.RecalculateMass();
 
             // its own grip on the handle.
-            bool oldHold = Handles.Fixed(body, frame, Vector3.zero,
+            bool gripMade = Handles.Fixed(body, frame, Vector3.zero,
                 Quaternion.Euler(-14f, 0f, 0f) * Vector3.up, Vector3.forward,
                 0.018f, 0.035f, new List<Collider> { grip, }, true) != null;
 
@@ -98,7 +98,7 @@ public class Electromagnet : PowerItem
                 Vector3.forward, Vector3.up, 0.03f, 0.04f, new List<Collider> { cover });
             // Only a fixed handgrip means the ball grip can be hidden. Without
             // it, the hand hold below does the work.
-            if (oldHold) shell.HideBallGrip();
+            if (gripMade) shell.HideBallGrip();
 
             // the body straight into the device's own mesh.
             if (Model(frame, "magnet_small", finish) == null)
@@ -106,7 +106,7 @@ public class Electromagnet : PowerItem
 
             // The hand hold is only made when the fixed grip failed, and then it is also the only
             // one ticked.
-            if (!oldHold)
+            if (!gripMade)
             {
                 hold = new HandHold(body, frame, Vector3.zero,
                     colliders,
@@ -133,13 +133,13 @@ public class Electromagnet : PowerItem
                     Quaternion.Euler(0f, i * 45f, 0f));
 
             Box(new Vector3(0f, 0.165f, 0f), new Vector3(0.13f, 0.13f, 0.17f));
-            var moving = Capsule(new Vector3(0f, 0.2f, 0f), 0.045f, 0.14f, 0);
+            var trolley = Capsule(new Vector3(0f, 0.2f, 0f), 0.045f, 0.14f, 0);
 
             // it slides along its own X, so the trolley is grabbed and
             // pushed along that line.
             Handles.Sliding(body, frame,
                 new Vector3(0f, 0.2f, 0f), Vector3.right, Vector3.up,
-                0.045f, 0.04f, new List<Collider> { moving });
+                0.045f, 0.04f, new List<Collider> { trolley });
 
             // the control pendant.
             Box(new Vector3(0.17f, 0.132f, 0f), new Vector3(0.12f, 0.06f, 0.09f));
@@ -186,16 +186,16 @@ public class Electromagnet : PowerItem
             hold?.Tick(dt, true);
             // the stick switches it on, with a little give either way so it
             // does not flicker.
-            var R = HoldingHand();
-            float push = R != null && R.Controller != null ? R.Controller._primaryAxis : 0f;
+            var hand = HoldingHand();
+            float push = hand != null && hand.Controller != null ? hand.Controller._primaryAxis : 0f;
             // It turns on past 0.6 and only turns off below 0.35, so a stick resting between stays
             // as it was.
             On = push > (On ? 0.35f : 0.6f);
         }
         else
         {
-            var R = HoldingHand();
-            if (TriggerPulled(R))
+            var hand = HoldingHand();
+            if (TriggerPulled(hand))
             {
                 On = !On;
                 ElectricAssets.Play(noises, "switch", 0.7f);

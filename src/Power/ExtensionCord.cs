@@ -29,11 +29,11 @@ public class ExtensionCord : PowerItem
         : base("Extension Cord", prop, body, Mass, 1f, false)
     {
         // the body's own round just behind the outlet.
-        var body_ = Capsule(new Vector3(0f, 0f, -0.01f), 0.026f, 0.09f, 2);
+        var hull = Capsule(new Vector3(0f, 0f, -0.01f), 0.026f, 0.09f, 2);
         shell.RecalculateMass();
 
         // the handle on the round itself.
-        Handle(new Vector3(0f, 0f, -0.036f), Vector3.forward, Vector3.up, 0.024f, 0.02f, body_, true);
+        Handle(new Vector3(0f, 0f, -0.036f), Vector3.forward, Vector3.up, 0.024f, 0.02f, hull, true);
         // The handle must be finished before the model and the power points are added.
         HandlesDone();
 

@@ -52,8 +52,8 @@ namespace ValvaRel.Power
             Handle(Vector3.zero, Vector3.up, Vector3.forward, 0.027f, 0.025f, box);
             HandlesDone();
 
-            Material body2 = ElectricAssets.PaletteMaterial(shell.template, -1);
-            if (Model(frame, "sensor", body2) == null)
+            Material casing = ElectricAssets.PaletteMaterial(shell.template, -1);
+            if (Model(frame, "sensor", casing) == null)
                 MelonLoader.MelonLogger.Warning("Motion sensor model is missing (UserData/"
                                                 + AssetFiles.Root + "/electric/sensor.mesh)");
 

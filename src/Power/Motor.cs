@@ -49,8 +49,8 @@ namespace ValvaRel.Power
             Handle(new Vector3(0f, 0f, -0.008f), Vector3.forward, Vector3.up, 0.035f, 0.018f, box);
             HandlesDone();
 
-            Material rail = ElectricAssets.PaletteMaterial(shell.template, -1);
-            if (Model(frame, "motor", rail) == null)
+            Material paint = ElectricAssets.PaletteMaterial(shell.template, -1);
+            if (Model(frame, "motor", paint) == null)
                 MelonLogger.Warning("Motor model is missing (UserData/"
                                     + AssetFiles.Root + "/electric/motor.mesh)");
 
@@ -67,7 +67,7 @@ namespace ValvaRel.Power
             flangeObject.transform.SetPositionAndRotation(spindleAt, frame.rotation);
             Mesh discMesh = ElectricAssets.Mesh("motor_flange");
             if (discMesh != null)
-                PropShell.MakeMesh(flangeObject.transform, Vector3.zero, discMesh, rail, layer);
+                PropShell.MakeMesh(flangeObject.transform, Vector3.zero, discMesh, paint, layer);
 
             // A thin convex disc for the flange's shape, kept clear of the motor's own
             // colliders.

@@ -24,11 +24,11 @@ public class PowerStrip : PowerItem
     public PowerStrip(UnityEngine.GameObject prop, UnityEngine.Rigidbody body) : base("Power Strip", prop, body, Mass, 1f, false)
     {
         // Its own box is the hand's contact for the handle, so the box is made first.
-        var body0 = Box(UnityEngine.Vector3.zero, new UnityEngine.Vector3(0.277f, 0.039f, 0.071f));   // the strip's length by its height by its depth
+        var box = Box(UnityEngine.Vector3.zero, new UnityEngine.Vector3(0.277f, 0.039f, 0.071f));   // the strip's length by its height by its depth
         // Mass is worked out once the collider exists, before the grip is added.
         shell.RecalculateMass();
         // A sliding grip along the strip's length.
-        Handle(UnityEngine.Vector3.zero, UnityEngine.Vector3.right, UnityEngine.Vector3.up, 0.024f, 0.105f, body0);
+        Handle(UnityEngine.Vector3.zero, UnityEngine.Vector3.right, UnityEngine.Vector3.up, 0.024f, 0.105f, box);
         HandlesDone();
         if (Model(frame, "strip", Tinted()) == null) MelonLoader.MelonLogger.Warning("Power strip model is missing (UserData/" + AssetFiles.Root + "/electric/strip.mesh)");
 

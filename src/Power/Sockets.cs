@@ -99,13 +99,13 @@ public static class PowerManager
             return;
         }
 
-        var root2 = root.CreatePage("Electricity", new UnityEngine.Color(1f, 0.85f, 0.2f), 0, true);
-        var spawn = root2.CreatePage("Spawn", UnityEngine.Color.green, 0, true);
+        var page = root.CreatePage("Electricity", new UnityEngine.Color(1f, 0.85f, 0.2f), 0, true);
+        var spawn = page.CreatePage("Spawn", UnityEngine.Color.green, 0, true);
         // Each pass takes its own copy of the kind, so every menu entry spawns its own item.
         foreach (var k in Kinds) { var captured = k; spawn.CreateFunction(k, UnityEngine.Color.green, () => Spawn(captured)); }
 
         // One place for every colour choice: what new cords start out as.
-        var cords = root2.CreatePage("Cord colours", UnityEngine.Color.white, 0, true);
+        var cords = page.CreatePage("Cord colours", UnityEngine.Color.white, 0, true);
         cords.CreateBool("Each new cord a different colour", UnityEngine.Color.white, EachDifferent, (bool v) => { EachDifferent = v; });
         for (int c = 0; c < ElectricAssets.Colours.Length; c++)
         {
@@ -114,13 +114,13 @@ public static class PowerManager
             cords.CreateFunction("New cords: " + ElectricAssets.Colours[c].Item1, ElectricAssets.Colours[c].Item2, () => { NewColour = index; EachDifferent = false; });
         }
 
-        var cables = root2.CreatePage("Cords and plugs", UnityEngine.Color.white, 0, true);
+        var cables = page.CreatePage("Cords and plugs", UnityEngine.Color.white, 0, true);
         cables.CreateFloat("Cord: longest it pulls out (m)", UnityEngine.Color.white, Cable.Longest, 1f, 2f, 30f, (float v) => { Cable.Longest = v; });
         cables.CreateFunction("Cords: take in the slack", UnityEngine.Color.white, TidyAll);
         cables.CreateFloat("(Old grip only) plug: palm 0 .. fingers 1", UnityEngine.Color.white, HandHold.PlugDepth, 0.05f, 0, 1, (float v) => { HandHold.PlugDepth = v; });
         cables.CreateFloat("(Old grip only) plug: tip up (degrees)", UnityEngine.Color.white, HandHold.PlugTilt, 5f, -60, 60, (float v) => { HandHold.PlugTilt = v; });
 
-        var settings = root2.CreatePage("Settings", UnityEngine.Color.white, 0, true);
+        var settings = page.CreatePage("Settings", UnityEngine.Color.white, 0, true);
         settings.CreateFloat("Generator: hard pull starts it (m/s)", UnityEngine.Color.white, Generator.HardPull, 0.25f, 1f, 8f, (float v) => { Generator.HardPull = v; });
         settings.CreateFloat("Lamp: brightness", UnityEngine.Color.white, Lamp.Brightness, 0.2f, 0.2f, 8f, (float v) => { Lamp.Brightness = v; });
         settings.CreateFloat("Lamp: reach of its light (m)", UnityEngine.Color.white, Lamp.Range, 1f, 1f, 20f, (float v) => { Lamp.Range = v; });
@@ -135,8 +135,8 @@ public static class PowerManager
         settings.CreateFloat("Motion sensor: range (m)", UnityEngine.Color.white, MotionSensor.Range, 0.5f, 1f, 15f, (float v) => { MotionSensor.Range = v; });
         settings.CreateFloat("Motion sensor: stays on for (s)", UnityEngine.Color.white, MotionSensor.HoldTime, 0.5f, 0.5f, 30f, (float v) => { MotionSensor.HoldTime = v; });
 
-        root2.CreateFunction("Stop all generators", UnityEngine.Color.yellow, StopAll);
-        root2.CreateFunction("Remove all electricity items", UnityEngine.Color.red, RemoveAll);
+        page.CreateFunction("Stop all generators", UnityEngine.Color.yellow, StopAll);
+        page.CreateFunction("Remove all electricity items", UnityEngine.Color.red, RemoveAll);
     }
 
     private static void Forget()

@@ -42,9 +42,9 @@ namespace ValvaRel.Power
         /// </summary>
         public WallSwitch(GameObject prop, Rigidbody body) : base("Switch", prop, body, Mass)
         {
-            Collider body2 = Box(new Vector3(0f, 0f, -0.0085f), new Vector3(0.088f, 0.088f, 0.043f));
+            Collider box = Box(new Vector3(0f, 0f, -0.0085f), new Vector3(0.088f, 0.088f, 0.043f));
             shell.RecalculateMass();
-            Handle(new Vector3(0f, 0f, -0.012f), Vector3.up, Vector3.right, 0.026f, 0.022f, body2);
+            Handle(new Vector3(0f, 0f, -0.012f), Vector3.up, Vector3.right, 0.026f, 0.022f, box);
             HandlesDone();
 
             var paint = ElectricAssets.PaletteMaterial(shell.template, -1);

@@ -60,13 +60,13 @@ namespace ValvaRel.Power
 
         public WarningLight(GameObject prop, Rigidbody body) : base("Warning Light", prop, body, Mass)
         {
-            Collider bodyStudy = Box(new Vector3(0f, 0.020f, 0f),
+            Collider foot = Box(new Vector3(0f, 0.020f, 0f),
                 new Vector3(0.112f, 0.040f, 0.112f));
-            Collider bodyNose = Capsule(new Vector3(0f, 0.0975f, 0f), 0.045f, 0.115f);
+            Collider nose = Capsule(new Vector3(0f, 0.0975f, 0f), 0.045f, 0.115f);
             // Mass is recalculated after both colliders exist so it covers the base and the nose.
             shell.RecalculateMass();
-            Handle(new Vector3(0f, 0.080f, 0f), Vector3.up, Vector3.forward, 0.045f, 0.02f, bodyNose);
-            Handle(new Vector3(0f, 0.022f, 0f), Vector3.up, Vector3.forward, 0.050f, 0.004f, bodyStudy);
+            Handle(new Vector3(0f, 0.080f, 0f), Vector3.up, Vector3.forward, 0.045f, 0.02f, nose);
+            Handle(new Vector3(0f, 0.022f, 0f), Vector3.up, Vector3.forward, 0.050f, 0.004f, foot);
             HandlesDone();
 
             /// The lens is the glowing dome, drawn on its own.
@@ -76,8 +76,8 @@ namespace ValvaRel.Power
 
             domeOff = ElectricAssets.PaletteMaterial(shell.template, -1);
             domeOn = ElectricAssets.Glowing(domeOff, null, Amber);
-            GameObject dobj = Model(frame, "beacon_dome", domeOff);
-            dome = dobj != null ? dobj.GetComponent<Renderer>() : null;
+            GameObject domeObject = Model(frame, "beacon_dome", domeOff);
+            dome = domeObject != null ? domeObject.GetComponent<Renderer>() : null;
 
             // The port is kept because it alone decides whether power may reach the lamp.
             port = AddPort(new Vector3(0f, 0.026f, 0.048f), Vector3.forward, false);
@@ -92,10 +92,10 @@ namespace ValvaRel.Power
             // Beam 0 faces +X and beam 1 faces -X, opposite each other on the turner.
             for (int b = 0; b < 2; b++)
             {
-                var dir = new GameObject("ValneLioBeaconBeam") { layer = layer };
-                dir.transform.SetParent(turner, false);
-                dir.transform.localRotation = Quaternion.LookRotation(b == 0 ? Vector3.right : Vector3.left);
-                Light beam = dir.AddComponent<Light>();
+                var beamObject = new GameObject("ValneLioBeaconBeam") { layer = layer };
+                beamObject.transform.SetParent(turner, false);
+                beamObject.transform.localRotation = Quaternion.LookRotation(b == 0 ? Vector3.right : Vector3.left);
+                Light beam = beamObject.AddComponent<Light>();
                 beam.type = LightType.Spot;
                 beam.spotAngle = 38f;
                 beam.range = 12f;

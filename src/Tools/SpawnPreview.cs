@@ -41,9 +41,9 @@ namespace ValvaRel.Tools
                 {
                     MelonLogger.Warning("Spawn preview: the spawn gun's preview step was not found");
                 }
-                MethodInfo prefabStep = AccessTools.DeclaredMethod(typeof(SpawnGun), "OnHandAttachedUpdate", new[] { typeof(Il2CppSLZ.Marrow.Hand) });
-                if (prefabStep != null)
-                    harmony.Patch(prefabStep, postfix: new HarmonyMethod(typeof(SpawnPreview), nameof(HeldPostfix)));
+                MethodInfo heldUpdate = AccessTools.DeclaredMethod(typeof(SpawnGun), "OnHandAttachedUpdate", new[] { typeof(Il2CppSLZ.Marrow.Hand) });
+                if (heldUpdate != null)
+                    harmony.Patch(heldUpdate, postfix: new HarmonyMethod(typeof(SpawnPreview), nameof(HeldPostfix)));
             }
             catch (Exception ex)
             {
