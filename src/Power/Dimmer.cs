@@ -153,7 +153,7 @@ public class Dimmer : PowerItem
         ElectricAssets.Play(sound, "switch", 0.12f, 1.5f + setting * 0.6f);
       }
       if ((setting <= 0f || setting >= 1f) && was != setting)
-        ElectricAssets.Play(sound, "switch", Mass, setting >= 1f ? 1.1f : 0.8f);
+        ElectricAssets.Play(sound, "switch", 0.4f, setting >= 1f ? 1.1f : 0.8f);
     }
 
     // The drawn knob chases the setting at up to 3 of travel a second, so a tap-switch or jump

@@ -92,8 +92,8 @@ public class Generator : PowerItem
         var axis = direction == 1 ? Vector3.up : direction == 0 ? Vector3.right : Vector3.forward;
         var col = Capsule(centre * Size, 0.012f * Size, length * Size, direction);
         // The handle spans half the tube length less 5 cm at each end, but never less than
-        // StopReach, so short tubes still get a usable grip.
-        Handle(centre * Size, axis, direction == 1 ? Vector3.forward : Vector3.up, 0.012f * Size, Mathf.Max(length * Size * 0.5f - 0.05f, StopReach), col, true);
+        // 3 cm, so short tubes still get a usable grip.
+        Handle(centre * Size, axis, direction == 1 ? Vector3.forward : Vector3.up, 0.012f * Size, Mathf.Max(length * Size * 0.5f - 0.05f, 0.03f), col, true);
     }
 
     /// <summary>
@@ -146,7 +146,7 @@ public class Generator : PowerItem
         plainHandle = new GameObject("ValneLioGeneratorHandle");
         plainHandle.layer = layer;
         var handle = plainHandle.AddComponent<Rigidbody>();
-        handle.mass = 0.3f;
+        handle.mass = HandleMass;
         FinishHandle(handle, plainHandle.transform, shell.template);
         MelonLogger.Warning("Generator: no prop came for the pull-start handle, so it cannot be held");
     }
@@ -171,7 +171,7 @@ public class Generator : PowerItem
         var grip = ElectricAssets.Mesh("generator_handle");
         // The box collider is always made for the grip but shown only when the mesh asset is
         // missing, which keeps a visible handle either way.
-        var gripGeometry = PropShell.MakeBox(parts, new Vector3(0.0045f, 0.019f, -0.013f) * 1.2096775f - HandleGrip, Quaternion.identity, new Vector3(0.035f, 0.05f, 0.05f) * 1.2096775f, black, layer, grip == null);
+        var gripGeometry = PropShell.MakeBox(parts, new Vector3(0.0045f, 0.019f, -0.013f) * Size - HandleGrip, Quaternion.identity, new Vector3(0.035f, 0.05f, 0.05f) * Size, black, layer, grip == null);
         if (grip != null)
             PropShell.MakeMesh(parts, -HandleGrip, grip, black, layer);
         var solid = gripGeometry.GetComponent<Collider>();
@@ -238,12 +238,12 @@ public class Generator : PowerItem
     Vector3 HandleCordPoint => handle.transform.TransformPoint(handleCord);
 
     /// <summary>Where the cord is tied on the case, in the starter end of the engine</summary>
-    static readonly Vector3 CordPoint = new Vector3(0.2598f, -0.0459f, -0.0184f) * 1.2096775f;
+    static readonly Vector3 CordPoint = new Vector3(0.2598f, -0.0459f, -0.0184f) * Size;
     /// <summary>Where the hand holds the handle, out the stem and past the bar</summary>
     static readonly Vector3 HandleGrip = new(0.0023f, 0.0383f, -0.0061f);
     static readonly Vector3 HandleBar = new(0.412f, -0.299f, -0.861f);
     static readonly Vector3 HandleStem = new(-0.050f, 0.996f, 0.079f);
-    static readonly Vector3 Exhaust = new Vector3(0.020f, -0.030f, -0.155f) * 1.2096775f;     // bottom of the muffler
+    static readonly Vector3 Exhaust = new Vector3(0.020f, -0.030f, -0.155f) * Size;     // bottom of the muffler
     /// <summary>Straight out, slightly up</summary>
     static readonly Vector3 ExhaustOut = new Vector3(-0.25f, 0.35f, -1f);
 
@@ -251,7 +251,7 @@ public class Generator : PowerItem
 
     #region The stop button
 
-    static readonly Vector3 StopButton = new Vector3(0.188f, -0.0016f, 0.181f) * 1.2096775f;
+    static readonly Vector3 StopButton = new Vector3(0.188f, -0.0016f, 0.181f) * Size;
 
     static Il2CppReferenceArray<Collider> touching;
 
@@ -434,11 +434,11 @@ public class Generator : PowerItem
         tries = 0;
         // Takes, then puffs and settles
         var take = ElectricAssets.Clip("gen_start");
-        ElectricAssets.Play(noises, "gen_start", SoftPull);
+        ElectricAssets.Play(noises, "gen_start", 0.9f);
         // The loop is due 0.08 s before the start clip ends, to cover the gap between them; with
         // no start clip it is due at once, on the next frame.
         loopAt = Time.time + (take != null ? take.length - 0.08f : 0f);
-        Puff(14, SoftPull);
+        Puff(14, 0.9f);
         UpdateSmoke();
         MelonLogger.Msg("Generator started");
     }

@@ -67,7 +67,7 @@ namespace ValvaRel.Power
             // One port, underneath.
             AddPort(new Vector3(0f, -0.045f, 0f), Vector3.down, true);
 
-            sound = ElectricAssets.Source(body.gameObject, Moving, 6f);
+            sound = ElectricAssets.Source(body.gameObject, 0.3f, 6f);
         }
 
         /// <summary>
@@ -81,7 +81,7 @@ namespace ValvaRel.Power
             if (Time.time >= nextLook)
             {
                 // The real gap since the last look, not the cadence.
-                float since = 0.2f + (Time.time - nextLook);
+                float since = LookEvery + (Time.time - nextLook);
                 nextLook = Time.time + LookEvery;
                 // A look that finds nothing leaves lastSeen unchanged, so the hold runs out by
                 // itself.

@@ -59,7 +59,7 @@ public class PowerStrip : PowerItem
     public override void Tick(float dt)
     {
         var hand = HoldingHand();
-        if (TriggerPulled(hand)) { On = !On; Rock(); ElectricAssets.Play(sound, "switch", Mass, 1f); }
+        if (TriggerPulled(hand)) { On = !On; Rock(); ElectricAssets.Play(sound, "switch", 0.7f, 1f); }
         if (ButtonPressed(hand)) NextColour();
         // The glow follows real output, so a strip switched on but unfed stays dark.
         bool glow = Level(0) > 0.01f;

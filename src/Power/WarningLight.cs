@@ -23,10 +23,6 @@ namespace ValvaRel.Power
         /// <summary>The alarm's volume, from 0 to 1.</summary>
         public static float AlarmVolume = 0.5f;
 
-        /// <summary>
-        /// Mass also serves as the switch click volume, the glow intensity and the whir's base
-        /// pitch.
-        /// </summary>
         private const float Mass = 0.6f;
 
         /// <summary>Turns per second at full power.</summary>
@@ -118,7 +114,7 @@ namespace ValvaRel.Power
             sound = ElectricAssets.Source(body.gameObject, 0.3f, 8f);
 
             // Both loops hang on the turner; the alarm carries to 20 m, the whir only to 4 m.
-            alarm = Loop(turnerObj, "beacon_alarm", Mass, 20f);
+            alarm = Loop(turnerObj, "beacon_alarm", 0.6f, 20f);
             whir = Loop(turnerObj, "beacon_whir", 0.2f, 4f);
         }
 
@@ -153,7 +149,7 @@ namespace ValvaRel.Power
             if (TriggerPulled(holder))
             {
                 On = !On;
-                ElectricAssets.Play(sound, "switch", Mass);
+                ElectricAssets.Play(sound, "switch", 0.6f);
             }
 
             if (ButtonPressed(holder))
@@ -173,9 +169,9 @@ namespace ValvaRel.Power
                 beam.intensity = Brightness * bright;
             }
             glow.enabled = lit;
-            glow.intensity = Mass * bright;
+            glow.intensity = 0.6f * bright;
 
-            Sound(whir, lit ? 0.35f * bright : 0f, Mass + 0.4f * bright);
+            Sound(whir, lit ? 0.35f * bright : 0f, 0.6f + 0.4f * bright);
             // The alarm is silent up to level 0.3 and full at 1; at 0.65 it plays at half of
             // AlarmVolume.
             Sound(alarm, lit && Alarm ? Mathf.Clamp01(AlarmVolume) * Mathf.Clamp01((bright - 0.3f) / 0.7f) : 0f, 1f);
