@@ -45,7 +45,7 @@ namespace ValvaRel.Motor
                 // its own.
                 pallet.hideFlags = HideFlags.DontUnloadUnusedAsset;
 
-                /// Keyed by display name.
+                // Keyed by display name.
                 var lookup = new Dictionary<string, Il2CppSLZ.Marrow.Warehouse.SpawnableCrate>();
 
                 // One crate per enabled device kind, so the kinds must be filtered before this
@@ -53,8 +53,8 @@ namespace ValvaRel.Motor
                 foreach (string kind in Power.PowerManager.Kinds)
                     lookup[kind] = MakeCrate(baseball, kind, Power.PowerManager.Describe(kind));
 
-                /// One shape serves every plug and every handle, so it stays hidden from the
-                /// spawn menu.
+                // One shape serves every plug and every handle, so it stays hidden from the
+                // spawn menu.
                 Il2CppSLZ.Marrow.Warehouse.SpawnableCrate part = MakeCrate(
                     baseball,
                     "Electricity Part",

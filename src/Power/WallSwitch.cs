@@ -69,9 +69,9 @@ namespace ValvaRel.Power
         {
             Hand holder = HoldingHand();
 
-            /// A hand going near the switch flips it once, on the way in. While the hand
-            /// stays there it does nothing, so the switch is not flipped back by the hand
-            /// still sitting on it.
+            // A hand going near the switch flips it once, on the way in. While the hand
+            // stays there it does nothing, so the switch is not flipped back by the hand
+            // still sitting on it.
             bool near = Touched(frame.TransformPoint(PressAt), 0.022f);
             // A held switch ignores touch and answers only its holder's trigger, so gripping it
             // cannot flip it; the touch is still remembered, so letting go does not flip it either.

@@ -65,7 +65,7 @@ namespace ValvaRel.Power
             Handle(new Vector3(0f, 0.022f, 0f), Vector3.up, Vector3.forward, 0.050f, 0.004f, foot);
             HandlesDone();
 
-            /// The lens is the glowing dome, drawn on its own.
+            // The lens is the glowing dome, drawn on its own.
             var paint = ElectricAssets.PaletteMaterial(shell.template, -1);
             if (Model(frame, "beacon", paint) == null)
                 MelonLogger.Warning($"Warning light model is missing (UserData/{AssetFiles.Root}/electric/beacon.mesh)");
@@ -191,8 +191,8 @@ namespace ValvaRel.Power
             angle = (angle + Speed * 360f * bright * dt) % 360f;
             turner.localRotation = Quaternion.Euler(0f, angle, 0f);
 
-            /// Swap to the lit dome at the same lamp level that starts the beams,
-            /// so the two turn on together.
+            // Swap to the lit dome at the same lamp level that starts the beams,
+            // so the two turn on together.
             if (dome == null || domeOn == null)
                 return;
 
@@ -202,7 +202,7 @@ namespace ValvaRel.Power
                 shownOn = true;
             }
 
-            /// Bright where the lens is pointed at you: the beam's angle to your direction.
+            // Bright where the lens is pointed at you: the beam's angle to your direction.
             Transform head = Player.Head;
             float facing = 0.5f;
             if (head != null)

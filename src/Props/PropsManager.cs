@@ -49,8 +49,8 @@ namespace ValvaRel.Props
                     if (material.HasProperty(color))
                         material.SetColor(color, Color.white);
 
-                /// URP unlit ships opaque, so the transparent areas of the texture come out
-                /// black. Flip it to a transparent surface that blends on its alpha.
+                // URP unlit ships opaque, so the transparent areas of the texture come out
+                // black. Flip it to a transparent surface that blends on its alpha.
                 if (shader.name.StartsWith("Universal Render Pipeline", System.StringComparison.Ordinal))
                 {
                     if (material.HasProperty("_Surface")) material.SetFloat("_Surface", 1f);
@@ -58,8 +58,8 @@ namespace ValvaRel.Props
                     if (material.HasProperty("_SrcBlend")) material.SetFloat("_SrcBlend", (float)UnityEngine.Rendering.BlendMode.SrcAlpha);
                     if (material.HasProperty("_DstBlend")) material.SetFloat("_DstBlend", (float)UnityEngine.Rendering.BlendMode.OneMinusSrcAlpha);
                     if (material.HasProperty("_ZWrite")) material.SetFloat("_ZWrite", 0f);
-                    /// These pick the shader variant; setting the floats alone leaves the
-                    /// opaque variant in place.
+                    // These pick the shader variant; setting the floats alone leaves the
+                    // opaque variant in place.
                     material.EnableKeyword("_SURFACE_TYPE_TRANSPARENT");
                     material.EnableKeyword("_ALPHABLEND_ON");
                     material.SetOverrideTag("RenderType", "Transparent");
