@@ -300,8 +300,7 @@ public class Cable
       var t = (float)i / (count - 1);
       var u = 1 - t;
       // 4tu is 1 at the middle and 0 at both ends, so the sag is added without moving the plugs.
-      var at = u * u * u * a + 3 * u * u * t * c2 + 3 * u * t * t * c3 + t * t * t * b + Vector3.down * (sag * 4 * t * u);
-      points[i] = at;
+      points[i] = u * u * u * a + 3 * u * u * t * c2 + 3 * u * t * t * c3 + t * t * t * b + Vector3.down * (sag * 4 * t * u);
       lowest[i] = FloorAt(t) + clearance;
     }
     // The plugs themselves are never lifted by floor or other cords.

@@ -207,11 +207,10 @@ public class Electromagnet : PowerItem
 
         // With no port, as on the small one, only Allowed decides. Power is scaled by the global
         // Strength.
-        float now = On && PowerItem.Allowed(port) ? Fed(0) * Strength : 0f;
-        level = now;
+        level = On && PowerItem.Allowed(port) ? Fed(0) * Strength : 0f;
 
         // Below 0.02 counts as off, and dropping to off lets go of everything held.
-        var run = now > 0.02f;
+        var run = level > 0.02f;
         if (run != active)
         {
             active = run;

@@ -174,13 +174,12 @@ public class Generator : PowerItem
         var gripGeometry = PropShell.MakeBox(parts, new Vector3(0.0045f, 0.019f, -0.013f) * Size - HandleGrip, Quaternion.identity, new Vector3(0.035f, 0.05f, 0.05f) * Size, black, layer, grip == null);
         if (grip != null)
             PropShell.MakeMesh(parts, -HandleGrip, grip, black, layer);
-        var solid = gripGeometry.GetComponent<Collider>();
-        handleSolid = solid;
+        handleSolid = gripGeometry.GetComponent<Collider>();
         // The grip never collides with the case, so pulling does not push the generator around
         // through contact.
-        if (solid != null)
+        if (handleSolid != null)
             foreach (var c in colliders)
-                if (c != null) Physics.IgnoreCollision(solid, c, true);
+                if (c != null) Physics.IgnoreCollision(handleSolid, c, true);
 
         // Where the cord comes out, in the handle's own space
         handleCord = part.transform.InverseTransformPoint(plug);
@@ -196,8 +195,7 @@ public class Generator : PowerItem
         cord.connectedAnchor = body.transform.InverseTransformPoint(plug);
         cord.xMotion = cord.yMotion = cord.zMotion = ConfigurableJointMotion.Limited;
         cord.angularXMotion = cord.angularYMotion = cord.angularZMotion = ConfigurableJointMotion.Free;
-        var limit = new SoftJointLimit { limit = CordLength };
-        cord.linearLimit = limit;
+        cord.linearLimit = new SoftJointLimit { limit = CordLength };
         cord.rotationDriveMode = RotationDriveMode.Slerp;
         cord.enableCollision = false;
         Wind(held: false);
