@@ -82,7 +82,7 @@ namespace ValvaRel
             tex.hideFlags = HideFlags.DontUnloadUnusedAsset;
 
             // Bytes that do not decode give null, as an absent file does.
-            if (ImageConversion.LoadImage(tex, System.IO.File.ReadAllBytes(path)))
+            if (ImageConversion.LoadImage(tex, File.ReadAllBytes(path)))
                 return tex;
             UnityEngine.Object.Destroy(tex);
             return null;

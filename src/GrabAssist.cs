@@ -140,15 +140,15 @@ namespace ValvaRel
             }
 
             // The bodies whose handles are lit, one per hand.
-            Rigidbody wanted = ShowTarget && Enabled && target[0] != null ? target[0].body : null;
-            Rigidbody wanted2 = ShowTarget && Enabled && target[1] != null ? target[1].body : null;
+            Rigidbody wantedLeft = ShowTarget && Enabled && target[0] != null ? target[0].body : null;
+            Rigidbody wantedRight = ShowTarget && Enabled && target[1] != null ? target[1].body : null;
 
             foreach (Entry entry in handles)
             {
                 try
                 {
                     Zone(entry);
-                    Light(entry, entry.body == wanted || entry.body == wanted2);
+                    Light(entry, entry.body == wantedLeft || entry.body == wantedRight);
                 }
                 catch (Exception e)
                 {
