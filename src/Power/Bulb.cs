@@ -45,13 +45,13 @@ namespace ValvaRel.Power
             sound = ElectricAssets.Source(light, 0.3f, 8f);
             // Sets the rocker to match On, which starts true.
             Rock();
-            bool railGrip = Handles.Fixed(body, frame, new Vector3(0f, -0.004f, -0.044f), Vector3.up,
+            bool baseGrip = Handles.Fixed(body, frame, new Vector3(0f, -0.004f, -0.044f), Vector3.up,
                 Vector3.forward, 0.022f, 0.024f, colliders, true) != null;
-            // When a rail grip was made the shell's ball grip is hidden, so the bulb is held by
+            // When the base grip was made the shell's ball grip is hidden, so the bulb is held by
             // its base alone.
-            if (railGrip)
+            if (baseGrip)
                 shell.HideBallGrip();
-            feed = new Plug(this, Shape, frame, colliders, railGrip);
+            feed = new Plug(this, Shape, frame, colliders, baseGrip);
             plugs.Add(feed);
         }
 

@@ -431,11 +431,11 @@ public class Generator : PowerItem
         runningSince = Time.time;
         tries = 0;
         // Takes, then puffs and settles
-        var take = ElectricAssets.Clip("gen_start");
+        var startClip = ElectricAssets.Clip("gen_start");
         ElectricAssets.Play(noises, "gen_start", 0.9f);
         // The loop is due 0.08 s before the start clip ends, to cover the gap between them; with
         // no start clip it is due at once, on the next frame.
-        loopAt = Time.time + (take != null ? take.length - 0.08f : 0f);
+        loopAt = Time.time + (startClip != null ? startClip.length - 0.08f : 0f);
         Puff(14, 0.9f);
         UpdateSmoke();
         MelonLogger.Msg("Generator started");
